@@ -11,7 +11,7 @@ namespace BelmeTia
     /// The declared dependency versions are only minimums, so Awake also checks that each version
     /// matches exactly.
     /// </summary>
-    [BepInPlugin(Id, "ObtaroFurniture Fix+", "0.1.1")]
+    [BepInPlugin(Id, "ObtaroFurniture Fix+", VersionInfo.Version)]
     [BepInDependency("imabatby.lethallevelloader", "1.7.13")]
     [BepInDependency("MelanieMelicious.furniturePack0", "2.0.5")]
     [BepInDependency("com.github.teamxiaolan.dawnlib", BepInDependency.DependencyFlags.SoftDependency)]
