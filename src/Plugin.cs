@@ -76,29 +76,29 @@ namespace BelmeTia
             // These types come from the other plugins' assemblies. If one is absent, Required
             // throws a MissingMethodException that names the missing type.
             Type plugin = AccessTools.TypeByName("MelanieMeliciousFurniture.Plugin");
-            Type fire = plugin == null ? null : plugin.Assembly.GetType("FireExitPatch");
-            Type lethal = AccessTools.TypeByName("LethalLevelLoader.DungeonLoader");
-            MethodInfo preLevel = Required(fire, "PreLevelLoad");
-            MethodInfo preShip = Required(fire, "PreShipLeft");
-            MethodInfo get = Required(lethal, "GetEntranceTeleports");
-            MethodInfo patch = Required(lethal, "PatchFireEscapes");
-            MethodInfo set = Required(typeof(RoundManager), "SetExitIDs");
-            MethodInfo find = Required(typeof(EntranceTeleport), "FindExitPoint");
-            MethodInfo left = Required(typeof(StartOfRound), "ShipHasLeft");
+            Type fireExitPatch = plugin == null ? null : plugin.Assembly.GetType("FireExitPatch");
+            Type dungeonLoader = AccessTools.TypeByName("LethalLevelLoader.DungeonLoader");
+            MethodInfo preLevel = Required(fireExitPatch, "PreLevelLoad");
+            MethodInfo preShip = Required(fireExitPatch, "PreShipLeft");
+            MethodInfo getEntrances = Required(dungeonLoader, "GetEntranceTeleports");
+            MethodInfo patchFireEscapes = Required(dungeonLoader, "PatchFireEscapes");
+            MethodInfo setExitIds = Required(typeof(RoundManager), "SetExitIDs");
+            MethodInfo findExitPoint = Required(typeof(EntranceTeleport), "FindExitPoint");
+            MethodInfo shipHasLeft = Required(typeof(StartOfRound), "ShipHasLeft");
             // Turning the pack's patch methods into no-ops also covers any caller other than the
             // two originals that are unpatched below.
             harmony.Patch(preLevel, Hook("SkipOriginal"));
             harmony.Patch(preShip, Hook("SkipOriginal"));
             // Prepare runs before LethalLevelLoader pairs the fire escapes, and CaptureIds runs
             // after it has finished.
-            harmony.Patch(patch, Hook("Prepare"), Hook("CaptureIds"));
-            harmony.Patch(get, postfix: Hook("Register"));
+            harmony.Patch(patchFireEscapes, Hook("Prepare"), Hook("CaptureIds"));
+            harmony.Patch(getEntrances, postfix: Hook("Register"));
             // Resolve runs after SetExitIDs has assigned IDs using the scan substituted by
             // FreshExitScan.
-            harmony.Patch(set, postfix: Hook("Resolve"), transpiler: Hook("FreshExitScan"));
-            harmony.Patch(find, Hook("Find"));
+            harmony.Patch(setExitIds, postfix: Hook("Resolve"), transpiler: Hook("FreshExitScan"));
+            harmony.Patch(findExitPoint, Hook("Find"));
             harmony.Patch(Required(typeof(EntranceTeleport), "Awake"), postfix: Hook("Created"));
-            harmony.Patch(left, Hook("Reset"));
+            harmony.Patch(shipHasLeft, Hook("Reset"));
             Type dawn = AccessTools.TypeByName("Dawn.DungeonRegistrationHandler");
             // DawnLib is a soft dependency, so its generation path is only patched when DawnLib is
             // loaded.
@@ -111,7 +111,7 @@ namespace BelmeTia
             // This removes the pack's own Harmony patches from LoadNewLevel and ShipHasLeft,
             // leaving the other patches on those methods in place.
             harmony.Unpatch(Required(typeof(RoundManager), "LoadNewLevel"), preLevel);
-            harmony.Unpatch(left, preShip);
+            harmony.Unpatch(shipHasLeft, preShip);
         }
         static MethodInfo Required(Type type, string name)
         {
