@@ -133,14 +133,14 @@ namespace BelmeTia
         static void Reset() { Runtime.Reset(); }
         static void Created(EntranceTeleport __instance) { Runtime.OnCreated(__instance); }
         /// <summary>
-        /// Returning false skips the original FindExitPoint and reports ownedShip as its result.
+        /// Returning false skips the original FindExitPoint and reports found as its result.
         /// Returning true lets the game handle doors that Runtime does not track.
         /// </summary>
         static bool Find(EntranceTeleport __instance, ref bool __result)
         {
-            bool ownedShip;
-            if (!Runtime.TryFind(__instance, out ownedShip)) return true;
-            __result = ownedShip;
+            bool found;
+            if (!Runtime.TryFind(__instance, out found)) return true;
+            __result = found;
             return false;
         }
 
